@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
-using WellaVan.Clients;
-using WellaVan.Utils;
 
 namespace WellaVan.Services;
 
@@ -27,6 +25,8 @@ public partial class CobrosService
         public bool Postergado { get; set; }
         public int PromesasIncumplidas { get; set; }
     }
+
+    public class CreditoACobrarDto { }
 
     public class MedioDePagoCobroDto
     {

@@ -1,0 +1,5 @@
+namespace WellaVan.Services;
+
+public class PreferenciasService
+{
+}

@@ -1,0 +1,31 @@
+#!/usr/bin/env bash
+# Levanta los stand-ins de desarrollo y pruebas: PostgreSQL (un cluster propio, paquete de Debian) y el
+# stand-in de SQL Server (stubs/SqlServer). Instala lo que falta y deja como está lo que ya responde.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+mkdir -p stubs/.bin
+
+escucha() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+espera() {
+  for _ in $(seq 1 240); do escucha "$1" && return 0; sleep 0.5; done
+  echo "iniciar.sh: nada responde en el puerto $1" >&2; return 1
+}
+
+if ! command -v pg_createcluster >/dev/null; then
+  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
+fi
+version=$(ls /usr/lib/postgresql | sort -n | tail -1)
+if ! pg_lsclusters -h | awk '{print $2}' | grep -qx telsalix; then
+  pg_createcluster "$version" telsalix -- --auth=trust >/dev/null
+fi
+pg_puerto=$(pg_lsclusters -h | awk '$2 == "telsalix" {print $3}')
+escucha "$pg_puerto" || pg_ctlcluster "$version" telsalix start
+espera "$pg_puerto"
+
+if ! escucha 1433; then
+  dotnet build stubs/SqlServer -c Release -o stubs/.bin/sqlserver -v q -nologo >/dev/null
+  PG_PUERTO=$pg_puerto ESQUEMA=src/schema.sql \
+    nohup dotnet stubs/.bin/sqlserver/SqlServerStandIn.dll >stubs/.bin/sqlserver.log 2>&1 &
+  espera 1433
+fi
+echo "iniciar.sh: PostgreSQL en $pg_puerto, SQL Server stand-in en 1433"
