@@ -9,7 +9,10 @@ INSERT INTO config (empresa) VALUES ('Telsalix');
 CREATE TABLE config_web (
     catalogo_publico bit,
     push_vapid_publica nvarchar(200),
-    push_vapid_privada nvarchar(200)
+    push_vapid_privada nvarchar(200),
+    permite_clientes bit,
+    login_habilitado bit,
+    permite_vendedores bit
 );
 INSERT INTO config_web (catalogo_publico) VALUES (1);
 
@@ -282,18 +285,55 @@ CREATE TABLE producto_metodos_entrega (
     metodo int
 );
 
+CREATE TABLE usuarios (
+    codigo int PRIMARY KEY,
+    nombre nvarchar(50),
+    password_web nvarchar(50),
+    permiso_web bit,
+    opcion22 bit,
+    edita_precio bit,
+    linea_manual bit,
+    emite bit,
+    servicio_tecnico bit,
+    logistica bit
+);
+
 CREATE TABLE vendedores (
     codigo nvarchar(20) PRIMARY KEY,
     descrip nvarchar(100),
-    cobra_todos bit
+    password_web nvarchar(50),
+    cobra_todos bit,
+    edita_precio bit,
+    linea_manual bit,
+    emite bit,
+    servicio_tecnico bit,
+    logistica bit
+);
+
+CREATE TABLE listas (
+    codigo int PRIMARY KEY,
+    descrip nvarchar(50)
 );
 
 CREATE TABLE clientes (
+    id int IDENTITY(1,1),
     codigo nvarchar(20) PRIMARY KEY,
     descrip nvarchar(100),
     documento nvarchar(20),
+    email nvarchar(100),
+    password_web nvarchar(50),
+    lista int,
+    nivel int,
     vendedor nvarchar(20),
     activado bit
+);
+
+CREATE TABLE reset_tokens (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    email nvarchar(100),
+    token nvarchar(64),
+    vence datetime,
+    usado bit
 );
 
 CREATE TABLE cliensaldos (

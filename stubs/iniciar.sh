@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Levanta los stand-ins de desarrollo y pruebas: PostgreSQL (un cluster propio, paquete de Debian) y el
-# stand-in de SQL Server (stubs/SqlServer). Instala lo que falta y deja como está lo que ya responde.
+# stand-in de SQL Server (stubs/SqlServer) y el de correo: python3-aiosmtpd de Debian en 127.0.0.1:25, que deja
+# cada mail en el maildir stubs/.bin/correo. Instala lo que falta y deja como está lo que ya responde.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 mkdir -p stubs/.bin
@@ -28,4 +29,11 @@ if ! escucha 1433; then
     nohup dotnet stubs/.bin/sqlserver/SqlServerStandIn.dll >stubs/.bin/sqlserver.log 2>&1 &
   espera 1433
 fi
-echo "iniciar.sh: PostgreSQL en $pg_puerto, SQL Server stand-in en 1433"
+if ! escucha 25; then
+  /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null ||
+    { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y python3-aiosmtpd; }
+  nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox stubs/.bin/correo \
+    >stubs/.bin/correo.log 2>&1 &
+  espera 25
+fi
+echo "iniciar.sh: PostgreSQL en $pg_puerto, SQL Server stand-in en 1433, correo en 25"

@@ -29,6 +29,25 @@ public sealed class Api : IDisposable
 
     public void Dispose() => _fabrica.Dispose();
 
+    public static string Raiz([System.Runtime.CompilerServices.CallerFilePath] string archivo = "")
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(archivo)!, "..", ".."));
+
+    /// <summary>Los mails que dejó el stand-in de correo, decodificados, del más viejo al más nuevo.</summary>
+    public static List<string> Correos()
+    {
+        var dir = Path.Combine(Raiz(), "stubs", ".bin", "correo", "new");
+        return Directory.GetFiles(dir).Select(f => new FileInfo(f)).OrderBy(f => f.LastWriteTimeUtc)
+            .Select(f => Decodificar(File.ReadAllText(f.FullName))).ToList();
+    }
+
+    static string Decodificar(string mail)
+    {
+        string Base64(string b) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b));
+        var partes = mail.Split("\n\n", 2);
+        var cabecera = System.Text.RegularExpressions.Regex.Replace(partes[0], @"=\?utf-8\?B\?(.*?)\?=", m => Base64(m.Groups[1].Value));
+        return cabecera + "\n\n" + (partes[0].Contains("Content-Transfer-Encoding: base64") ? Base64(partes[1]) : partes[1]);
+    }
+
     public string Conexion => Services.GetRequiredService<SesionesService>().ConnectionString;
 
     public T Servicio<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();

@@ -9,9 +9,6 @@ namespace ObvoDex.Tests;
 [Collection("api")]
 public class ArranqueTests(Api api)
 {
-    static string Raiz([System.Runtime.CompilerServices.CallerFilePath] string archivo = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(archivo)!, "..", ".."));
-
     [Fact]
     public async Task Arranca_con_el_comando_del_README_y_publica_swagger()
     {
@@ -19,7 +16,7 @@ public class ArranqueTests(Api api)
         l.Start();
         var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        var psi = new ProcessStartInfo("dotnet", "run --no-build --project src") { WorkingDirectory = Raiz() };
+        var psi = new ProcessStartInfo("dotnet", "run --no-build --project src") { WorkingDirectory = Api.Raiz() };
         psi.Environment["ASPNETCORE_URLS"] = $"http://127.0.0.1:{puerto}";
         using var proceso = Process.Start(psi)!;
         try
