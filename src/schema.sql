@@ -2,9 +2,10 @@
 -- acá está lo que leen y escriben los servicios de src/, para una base nueva de desarrollo y pruebas).
 
 CREATE TABLE config (
-    empresa nvarchar(100)
+    empresa nvarchar(100),
+    iva_condicion nvarchar(2)
 );
-INSERT INTO config (empresa) VALUES ('Telsalix');
+INSERT INTO config (empresa, iva_condicion) VALUES ('Telsalix', 'RI');
 
 CREATE TABLE config_web (
     catalogo_publico bit,
@@ -197,6 +198,8 @@ CREATE TABLE finan_planes (
     id int IDENTITY(1,1) PRIMARY KEY,
     producto int,
     descrip nvarchar(100),
+    cuotas int,
+    recargo decimal(9,2),
     activado bit,
     borrado bit
 );
@@ -295,7 +298,8 @@ CREATE TABLE usuarios (
     linea_manual bit,
     emite bit,
     servicio_tecnico bit,
-    logistica bit
+    logistica bit,
+    activado bit
 );
 
 CREATE TABLE vendedores (
@@ -307,7 +311,8 @@ CREATE TABLE vendedores (
     linea_manual bit,
     emite bit,
     servicio_tecnico bit,
-    logistica bit
+    logistica bit,
+    activado bit
 );
 
 CREATE TABLE listas (
@@ -320,6 +325,7 @@ CREATE TABLE clientes (
     codigo nvarchar(20) PRIMARY KEY,
     descrip nvarchar(100),
     documento nvarchar(20),
+    iva_condicion nvarchar(2),
     email nvarchar(100),
     password_web nvarchar(50),
     lista int,
@@ -347,4 +353,111 @@ CREATE TABLE provesaldos (
     saldoant decimal(15,2),
     fechasaldoant datetime,
     saldo decimal(15,2)
+);
+
+CREATE TABLE tipos_comprobante (
+    ncom int PRIMARY KEY,
+    descrip nvarchar(50),
+    web bit
+);
+INSERT INTO tipos_comprobante (ncom, descrip, web) VALUES
+    (1, 'Factura', 1), (2, 'Nota de débito', 1), (3, 'Nota de crédito', 1), (4, 'Presupuesto', 1), (8, 'Recibo', 1);
+
+CREATE TABLE medios_pago (
+    id int PRIMARY KEY,
+    descrip nvarchar(50),
+    digital bit
+);
+
+CREATE TABLE tarjetas (
+    id int PRIMARY KEY,
+    descrip nvarchar(50)
+);
+
+CREATE TABLE bancos (
+    id int PRIMARY KEY,
+    descrip nvarchar(50)
+);
+
+CREATE TABLE facturas (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    ncom int,
+    letra nvarchar(1),
+    pventa int,
+    numero int,
+    fecha datetime,
+    cliente nvarchar(20),
+    vendedor nvarchar(20),
+    usuario int,
+    descuento decimal(9,2),
+    neto decimal(15,2),
+    iva decimal(15,2),
+    total decimal(15,2),
+    debe decimal(15,2),
+    pendiente bit,
+    concepto int,
+    moneda nvarchar(3),
+    cambio decimal(15,4),
+    transporte int,
+    bultos int,
+    cae nvarchar(14),
+    cae_vence datetime,
+    nfiscal nvarchar(20)
+);
+
+CREATE TABLE facturas_items (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    factura int,
+    producto int,
+    descrip nvarchar(100),
+    cantidad decimal(15,2),
+    precio decimal(15,2),
+    descuento decimal(9,2),
+    descuento_cantidad decimal(15,2),
+    iva decimal(9,2),
+    importe decimal(15,2),
+    unidad nvarchar(10),
+    deposito int,
+    costo decimal(15,2)
+);
+
+CREATE TABLE facturas_iva (
+    factura int,
+    tasa decimal(9,2),
+    neto decimal(15,2),
+    iva decimal(15,2)
+);
+
+CREATE TABLE facturas_pagos (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    factura int,
+    medio int,
+    elemento nvarchar(50),
+    detalle nvarchar(100),
+    talon nvarchar(30),
+    monto decimal(15,2),
+    fecha nvarchar(20),
+    monto_base decimal(15,2),
+    plan_id int,
+    producto int
+);
+
+CREATE TABLE facturas_asociados (
+    factura int,
+    tipo nvarchar(10),
+    comprobante int,
+    fecha nvarchar(20),
+    pdv nvarchar(10),
+    numero nvarchar(20),
+    cuit nvarchar(20),
+    id_fac int
+);
+
+CREATE TABLE cheques (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    banco int,
+    talon nvarchar(30),
+    caja int,
+    movimiento int,
+    detalle nvarchar(100)
 );

@@ -38,7 +38,19 @@ public class ComprobantesWebService
     public PdfGuardado GuardarPdf(int nCom, long id, byte[] pdf, string quien, string? vendedor) => throw new NotImplementedException();
     public PdfGuardado GuardarPdfCuenta(string cliente, byte[] pdf, string quien) => throw new NotImplementedException();
     public (byte[]? pdf, string numero) PdfPorToken(string token) => throw new NotImplementedException();
-    public bool VendedorPuedeVerCliente(string vendedor, string cliente) => throw new NotImplementedException();
+    /// <summary>El cliente es de ese vendedor, o el vendedor cobra a todos los clientes (vendedores.cobra_todos).</summary>
+    public bool VendedorPuedeVerCliente(string vendedor, string cliente)
+    {
+        using var cn = new SqlConnection(_connectionString);
+        cn.Open();
+        using var cmd = new SqlCommand(@"
+            SELECT COUNT(*) FROM clientes c
+            WHERE c.codigo = @cliente
+              AND (c.vendedor = @vendedor OR EXISTS (SELECT 1 FROM vendedores v WHERE v.codigo = @vendedor AND ISNULL(v.cobra_todos, 0) = 1))", cn);
+        cmd.Parameters.AddWithValue("@cliente", cliente ?? "");
+        cmd.Parameters.AddWithValue("@vendedor", vendedor);
+        return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+    }
     public (bool ok, string error, List<string> mails) MailsDelComprobante(int nCom, long id, string? vendedor) => throw new NotImplementedException();
     public (bool ok, string error) EnviarPorMail(int nCom, long id, byte[] pdf, string email, string? vendedor) => throw new NotImplementedException();
     public List<object> TiposEmitidos() => throw new NotImplementedException();
