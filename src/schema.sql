@@ -461,3 +461,10 @@ CREATE TABLE cheques (
     movimiento int,
     detalle nvarchar(100)
 );
+
+CREATE TABLE afip_tickets (
+    servicio nvarchar(50) PRIMARY KEY,
+    token nvarchar(max),
+    sign nvarchar(max),
+    hasta datetime
+);

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Levanta los stand-ins de desarrollo y pruebas: PostgreSQL (un cluster propio, paquete de Debian) y el
 # stand-in de SQL Server (stubs/SqlServer) y el de correo: python3-aiosmtpd de Debian en 127.0.0.1:25, que deja
-# cada mail en el maildir stubs/.bin/correo. Instala lo que falta y deja como está lo que ya responde.
+# cada mail en el maildir stubs/.bin/correo, y el de la AFIP (stubs/Afip) en 127.0.0.1:8099 con un certificado de
+# prueba autofirmado. Instala lo que falta y deja como está lo que ya responde.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 mkdir -p stubs/.bin
@@ -36,4 +37,14 @@ if ! escucha 25; then
     >stubs/.bin/correo.log 2>&1 &
   espera 25
 fi
-echo "iniciar.sh: PostgreSQL en $pg_puerto, SQL Server stand-in en 1433, correo en 25"
+if [ ! -f stubs/.bin/afip.p12 ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=telsalix/serialNumber=CUIT 20123456786" \
+    -keyout stubs/.bin/afip.key -out stubs/.bin/afip.crt 2>/dev/null
+  openssl pkcs12 -export -in stubs/.bin/afip.crt -inkey stubs/.bin/afip.key -out stubs/.bin/afip.p12 -passout pass:telsalix
+fi
+if ! escucha 8099; then
+  dotnet build stubs/Afip -c Release -o stubs/.bin/afip -v q -nologo >/dev/null
+  nohup dotnet stubs/.bin/afip/AfipStandIn.dll >stubs/.bin/afip.log 2>&1 &
+  espera 8099
+fi
+echo "iniciar.sh: PostgreSQL en $pg_puerto, SQL Server stand-in en 1433, correo en 25, AFIP en 8099"

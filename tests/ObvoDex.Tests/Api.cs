@@ -22,7 +22,8 @@ public sealed class Api : IDisposable
 
     class Fabrica(string imagenes) : WebApplicationFactory<Program>
     {
-        protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("Imagenes:Ruta", imagenes);
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+            => builder.UseSetting("Imagenes:Ruta", imagenes).UseSetting("Afip:Certificado", Path.Combine(Raiz(), "stubs", ".bin", "afip.p12"));
     }
 
     public IServiceProvider Services => _fabrica.Services;

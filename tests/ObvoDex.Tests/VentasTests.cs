@@ -14,6 +14,14 @@ public class VentasTests
     public VentasTests(Api api)
     {
         _api = api;
+        Sembrar(api);
+        _usuario = api.Cliente(api.Sesion("usuario", "911"));
+        _vendedor = api.Cliente(api.Sesion("vendedor", "V95"));
+    }
+
+    /// <summary>Usuario 911, vendedor V95, clientes C95 (consumidor final, de V95) y C96 (inscripto, CUIT mal), medios 91 y 92 (digital).</summary>
+    public static void Sembrar(Api api)
+    {
         api.Sql("""
             DELETE FROM usuarios WHERE codigo = 911;
             DELETE FROM vendedores WHERE codigo = 'V95';
@@ -34,8 +42,6 @@ public class VentasTests
                 (9501, '3 cuotas', 3, 10, 1, 0), (9501, '6 cuotas', 6, 20, 0, 0);
             INSERT INTO stock (producto, deposito, stock) VALUES (9501, 1, 10);
             """);
-        _usuario = api.Cliente(api.Sesion("usuario", "911"));
-        _vendedor = api.Cliente(api.Sesion("vendedor", "V95"));
     }
 
     public static object Venta(string cliente, int medio = 91, decimal pago = 100, string vendedor = "0000000") => new
