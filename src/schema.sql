@@ -326,7 +326,10 @@ CREATE TABLE clientes (
     descrip nvarchar(100),
     documento nvarchar(20),
     iva_condicion nvarchar(2),
+    domicilio nvarchar(100),
     email nvarchar(100),
+    precelular nvarchar(10),
+    celular nvarchar(20),
     password_web nvarchar(50),
     lista int,
     nivel int,
@@ -467,4 +470,23 @@ CREATE TABLE afip_tickets (
     token nvarchar(max),
     sign nvarchar(max),
     hasta datetime
+);
+
+CREATE TABLE pdfs_compartidos (
+    token nvarchar(32) PRIMARY KEY,
+    pdf varbinary(max),
+    quien nvarchar(50),
+    fecha datetime,
+    ncom int,
+    factura int,
+    cliente nvarchar(20),
+    numero nvarchar(30)
+);
+
+CREATE TABLE compras (
+    id int IDENTITY(1,1) PRIMARY KEY,
+    proveedor int,
+    fecha datetime,
+    ncom int,
+    total decimal(15,2)
 );
