@@ -3,7 +3,9 @@
 
 CREATE TABLE config (
     empresa nvarchar(100),
-    iva_condicion nvarchar(2)
+    iva_condicion nvarchar(2),
+    cuit nvarchar(13),
+    domicilio nvarchar(100)
 );
 INSERT INTO config (empresa, iva_condicion) VALUES ('Telsalix', 'RI');
 
@@ -489,4 +491,11 @@ CREATE TABLE compras (
     fecha datetime,
     ncom int,
     total decimal(15,2)
+);
+
+CREATE TABLE sucursales (
+    id int PRIMARY KEY,
+    descrip nvarchar(100),
+    domicilio nvarchar(100),
+    telefono nvarchar(30)
 );

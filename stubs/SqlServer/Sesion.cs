@@ -38,6 +38,7 @@ public sealed class Sesion : IDisposable
             SELECT CASE $1 WHEN 'day' THEN $3::date - $2::date
                 WHEN 'month' THEN (extract(year FROM $3) * 12 + extract(month FROM $3) - extract(year FROM $2) * 12 - extract(month FROM $2))::int
                 ELSE floor(extract(epoch FROM $3 - $2))::int END $$;
+        CREATE FUNCTION string_split(text, text) RETURNS TABLE(value text) LANGUAGE sql IMMUTABLE AS 'SELECT string_to_table($1, $2)';
         CREATE FUNCTION tsql_isnull(anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
         CREATE FUNCTION tsql_isnull(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2 <> 0)';
         CREATE FUNCTION tsql_bool_eq(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = ($2 <> 0)';
