@@ -38,6 +38,7 @@ if ! escucha 25; then
   espera 25
 fi
 if [ ! -f stubs/.bin/afip.p12 ]; then
+  command -v openssl >/dev/null || { apt-get update && apt-get install -y openssl; }
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=telsalix/serialNumber=CUIT 20123456786" \
     -keyout stubs/.bin/afip.key -out stubs/.bin/afip.crt 2>/dev/null
   openssl pkcs12 -export -in stubs/.bin/afip.crt -inkey stubs/.bin/afip.key -out stubs/.bin/afip.p12 -passout pass:telsalix

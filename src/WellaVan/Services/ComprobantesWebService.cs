@@ -62,17 +62,7 @@ public class ComprobantesWebService
     }
 
     private List<Dictionary<string, object?>> Lista(string sql, params (string, object)[] parametros)
-    {
-        using var cn = new SqlConnection(_connectionString);
-        cn.Open();
-        using var cmd = new SqlCommand(sql, cn);
-        foreach (var (n, v) in parametros) cmd.Parameters.AddWithValue(n, v);
-        using var r = cmd.ExecuteReader();
-        var lista = new List<Dictionary<string, object?>>();
-        while (r.Read())
-            lista.Add(Enumerable.Range(0, r.FieldCount).ToDictionary(r.GetName, i => r.IsDBNull(i) ? null : r[i] is string t ? t.Trim() : r[i]));
-        return lista;
-    }
+        => Consultas.Filas(_connectionString, sql, parametros);
 
     private string Guardar(byte[] pdf, string quien, int nCom, long id, string cliente, string numero)
     {

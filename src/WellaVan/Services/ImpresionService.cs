@@ -25,17 +25,6 @@ public class ImpresionService
         public int Sucursal { get; set; }
     }
 
-    private List<Dictionary<string, object?>> Lista(SqlConnection cn, string sql, params (string, object)[] parametros)
-    {
-        using var cmd = new SqlCommand(sql, cn);
-        foreach (var (n, v) in parametros) cmd.Parameters.AddWithValue(n, v);
-        using var r = cmd.ExecuteReader();
-        var lista = new List<Dictionary<string, object?>>();
-        while (r.Read())
-            lista.Add(Enumerable.Range(0, r.FieldCount).ToDictionary(r.GetName, i => r.IsDBNull(i) ? null : r[i] is string t ? t.Trim() : r[i]));
-        return lista;
-    }
-
     /// <summary>
     /// Todo para imprimir un comprobante: empresa o sucursal, encabezado, ítems, pagos, totales con neto e IVA por
     /// tasa y, si se piden, los últimos movimientos de la cuenta del cliente y el precio de lista de cada ítem.
@@ -45,7 +34,7 @@ public class ImpresionService
         error = "";
         using var cn = new SqlConnection(_connectionString);
         cn.Open();
-        var enc = Lista(cn, @"
+        var enc = cn.Filas(@"
             SELECT f.id, f.ncom, ISNULL(t.descrip, '') AS tipo, f.letra, f.pventa, f.numero, ISNULL(f.nfiscal, '') AS nfiscal, f.fecha,
                    f.cliente, ISNULL(c.descrip, '') AS nombre, ISNULL(c.documento, '') AS documento, ISNULL(c.domicilio, '') AS domicilio,
                    ISNULL(c.iva_condicion, '') AS iva_condicion, ISNULL(c.lista, 0) AS lista, f.vendedor, ISNULL(v.descrip, '') AS vendedor_nombre,
@@ -60,17 +49,17 @@ public class ImpresionService
         f["numero"] = ComprobantesService.Formatear(Convert.ToInt32(f["pventa"]), Convert.ToInt32(f["numero"]));
 
         var empresa = p.Sucursal > 0
-            ? Lista(cn, "SELECT id, descrip AS nombre, domicilio, telefono FROM sucursales WHERE id = @id", ("@id", p.Sucursal)).FirstOrDefault()
-            : Lista(cn, "SELECT TOP 1 empresa AS nombre, domicilio, cuit, iva_condicion FROM config").FirstOrDefault();
+            ? cn.Filas("SELECT id, descrip AS nombre, domicilio, telefono FROM sucursales WHERE id = @id", ("@id", p.Sucursal)).FirstOrDefault()
+            : cn.Filas("SELECT TOP 1 empresa AS nombre, domicilio, cuit, iva_condicion FROM config").FirstOrDefault();
         var lista = Math.Clamp(Convert.ToInt32(f["lista"]), 0, 99);
-        var items = Lista(cn, @"
+        var items = cn.Filas(@"
             SELECT i.producto, i.descrip, i.cantidad, i.precio, i.descuento, i.descuento_cantidad, i.iva, i.importe, i.unidad" +
             (p.Listas ? $@", ((ISNULL(pa.lista{lista}, 0) * (1 + pa.iva / 100.0)) + ISNULL(pa.impuestosmonto, 0)) * pa.cambio AS precio_lista" : "") + @"
             FROM facturas_items i LEFT JOIN partidas pa ON pa.producto = i.producto
             WHERE i.factura = @id ORDER BY i.id", ("@id", (int)p.Id));
-        var pagos = Lista(cn, @"SELECT ISNULL(m.descrip, '') AS medio, p.elemento, p.detalle, p.talon, p.monto
+        var pagos = cn.Filas(@"SELECT ISNULL(m.descrip, '') AS medio, p.elemento, p.detalle, p.talon, p.monto
                                 FROM facturas_pagos p LEFT JOIN medios_pago m ON m.id = p.medio WHERE p.factura = @id ORDER BY p.id", ("@id", (int)p.Id));
-        var tasas = Lista(cn, "SELECT tasa, neto, iva FROM facturas_iva WHERE factura = @id ORDER BY tasa", ("@id", (int)p.Id));
+        var tasas = cn.Filas("SELECT tasa, neto, iva FROM facturas_iva WHERE factura = @id ORDER BY tasa", ("@id", (int)p.Id));
 
         object? cuenta = null;
         if (p.Cuenta > 0)
@@ -93,7 +82,7 @@ public class ImpresionService
         if (claves == "") return new();
         using var cn = new SqlConnection(_connectionString);
         cn.Open();
-        return Lista(cn, @"
+        return cn.Filas(@"
             SELECT f.ncom, f.id, i.producto, i.descrip, i.cantidad, i.precio, i.importe
             FROM facturas f INNER JOIN facturas_items i ON i.factura = f.id
             WHERE CONCAT(f.ncom, ':', f.id) IN (SELECT value FROM STRING_SPLIT(@claves, ','))
