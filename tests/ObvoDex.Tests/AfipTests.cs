@@ -41,8 +41,9 @@ public class AfipTests
         Assert.True(cae.GetProperty("ok").GetBoolean(), cae.ToString());
         Assert.Matches("^[0-9]{14}$", cae.GetProperty("cae").GetString());
         Assert.Equal(DateTime.Today.AddDays(10), cae.GetProperty("caeVencimiento").GetDateTime());
-        var guardado = _api.Sql("SELECT CONCAT(cae, '|', nfiscal) FROM facturas WHERE id = @p0", v.GetProperty("id").GetInt32());
-        Assert.Equal(cae.GetProperty("cae").GetString() + "|" + cae.GetProperty("numeroAsignado").GetString(), guardado);
+        var impresion = (await Json(await _usuario.GetAsync($"/api/ventas/impresion?nCom=1&id={v.GetProperty("id")}"))).GetProperty("encabezado");
+        Assert.Equal([cae.GetProperty("cae").GetString(), cae.GetProperty("numeroAsignado").GetString()],
+            new[] { "cae", "nfiscal" }.Select(k => impresion.GetProperty(k).GetString()));
 
         var sin = await Json(await _usuario.PostAsJsonAsync("/api/ventas/comprobante", Venta("C95")));
         Assert.Equal(JsonValueKind.Null, sin.GetProperty("cae").ValueKind);

@@ -113,6 +113,9 @@ public class VentasTests
         Assert.Equal(HttpStatusCode.BadRequest, (await _vendedor.PostAsJsonAsync("/api/ventas/recibo", new { IdCliente = "C95" })).StatusCode);
         var r = await Json(await _vendedor.PostAsJsonAsync("/api/ventas/recibo", new { IdCliente = "C95", Pagos = cheque }));
         Assert.Equal(["8", "X", "300"], new[] { "nCom", "letra", "total" }.Select(k => r.GetProperty(k).ToString()));
+        // Un recibo no es fiscal: su numeración es la de la letra X, pida la letra que pida.
+        var proximo = await Json(await _vendedor.GetAsync("/api/ventas/proximo-numero?nCom=8&letra=A"));
+        Assert.Equal(int.Parse(r.GetProperty("numero").GetString()![5..]) + 1, proximo.GetProperty("numero").GetInt32());
 
         var c = await Json(await _vendedor.GetAsync($"/api/ventas/cheque-disponible?bancoId=91&talon={talon}"));
         Assert.False(c.GetProperty("disponible").GetBoolean());
