@@ -19,7 +19,7 @@ public record Exec(string Lote) : Sentencia;
 
 public static class Traductor
 {
-    static readonly string[] Inicios = { "SELECT", "INSERT", "UPDATE", "DELETE", "IF", "EXEC", "EXECUTE", "BEGIN", "SET", "CREATE", "ALTER", "DROP", "WITH", "RETURN" };
+    static readonly string[] Inicios = { "SELECT", "INSERT", "UPDATE", "DELETE", "IF", "EXEC", "EXECUTE", "BEGIN", "SET", "CREATE", "ALTER", "DROP", "RETURN" };
 
     public static List<Tok> Tokenizar(string sql)
     {
@@ -101,7 +101,7 @@ public static class Traductor
         {
             p++;
             int ini = p, prof = 0;
-            while (p < t.Count && !(prof == 0 && t[p].Tipo == TipoTok.Palabra && Inicios.Contains(t[p].Texto.ToUpperInvariant()) && !t[p].Es("WITH")))
+            while (p < t.Count && !(prof == 0 && t[p].Tipo == TipoTok.Palabra && Inicios.Contains(t[p].Texto.ToUpperInvariant())))
             {
                 if (t[p].Texto == "(") prof++; else if (t[p].Texto == ")") prof--;
                 p++;

@@ -158,9 +158,9 @@ public class ComprobantesService
         var total = tasas.Sum(t => t.neto + t.iva);
         var debe = Math.Max(0, total - dto.Pagos.Sum(p => p.Monto));
 
-        return Grabar(dto.NCom, dto.IdCliente, dto.IdVendedor, usuarioCodigo, dto.Pagos, (cn, tx, id, letra) =>
+        return Grabar(dto.NCom, dto.IdCliente, dto.IdVendedor, usuarioCodigo, dto.Pagos, (cn, tx, id) =>
         {
-            Ejecutar(cn, tx, @"UPDATE facturas SET descuento = @descuento, neto = @neto, iva = @iva, total = @total, debe = @debe,
+            cn.Ejecutar(tx, @"UPDATE facturas SET descuento = @descuento, neto = @neto, iva = @iva, total = @total, debe = @debe,
                                    pendiente = @pendiente, concepto = @concepto, moneda = @moneda, cambio = @cambio,
                                    transporte = @transporte, bultos = @bultos WHERE id = @id",
                 ("@descuento", dto.DescuentoPorce), ("@neto", tasas.Sum(t => t.neto)), ("@iva", tasas.Sum(t => t.iva)),
@@ -169,7 +169,7 @@ public class ComprobantesService
             for (int k = 0; k < dto.Items.Count; k++)
             {
                 var i = dto.Items[k];
-                Ejecutar(cn, tx, @"INSERT INTO facturas_items (factura, producto, descrip, cantidad, precio, descuento, descuento_cantidad,
+                cn.Ejecutar(tx, @"INSERT INTO facturas_items (factura, producto, descrip, cantidad, precio, descuento, descuento_cantidad,
                                        iva, importe, unidad, deposito, costo)
                                    VALUES (@id, @producto, @descrip, @cantidad, @precio, @descuento, @descuentoCantidad, @iva, @importe,
                                        @unidad, @deposito, @costo)",
@@ -177,17 +177,17 @@ public class ComprobantesService
                     ("@precio", i.PrecioUnitario), ("@descuento", i.DescuentoPorce), ("@descuentoCantidad", i.DescuentoCantidad),
                     ("@iva", i.IvaPorce), ("@importe", importes[k]), ("@unidad", i.UnidadMedida), ("@deposito", i.Deposito), ("@costo", i.Costo));
                 if (i.Deposito > 0)
-                    Ejecutar(cn, tx, @"IF EXISTS (SELECT 1 FROM stock WHERE producto = @producto AND deposito = @deposito)
+                    cn.Ejecutar(tx, @"IF EXISTS (SELECT 1 FROM stock WHERE producto = @producto AND deposito = @deposito)
                                            UPDATE stock SET stock = stock + @cantidad WHERE producto = @producto AND deposito = @deposito
                                        ELSE
                                            INSERT INTO stock (producto, deposito, stock) VALUES (@producto, @deposito, @cantidad)",
                         ("@producto", i.IdProducto), ("@deposito", i.Deposito), ("@cantidad", dto.NCom == 3 ? i.Cantidad : -i.Cantidad));
             }
             foreach (var t in tasas)
-                Ejecutar(cn, tx, "INSERT INTO facturas_iva (factura, tasa, neto, iva) VALUES (@id, @tasa, @neto, @iva)",
+                cn.Ejecutar(tx, "INSERT INTO facturas_iva (factura, tasa, neto, iva) VALUES (@id, @tasa, @neto, @iva)",
                     ("@id", id), ("@tasa", t.tasa), ("@neto", t.neto), ("@iva", t.iva));
             foreach (var a in dto.ComprobantesAsociados)
-                Ejecutar(cn, tx, @"INSERT INTO facturas_asociados (factura, tipo, comprobante, fecha, pdv, numero, cuit, id_fac)
+                cn.Ejecutar(tx, @"INSERT INTO facturas_asociados (factura, tipo, comprobante, fecha, pdv, numero, cuit, id_fac)
                                    VALUES (@id, @tipo, @comprobante, @fecha, @pdv, @numero, @cuit, @idFac)",
                     ("@id", id), ("@tipo", a.TipoAsoc), ("@comprobante", a.ComprobanteAsoc), ("@fecha", a.FechaAsoc ?? ""),
                     ("@pdv", a.PdvAsoc), ("@numero", a.NumeroAsoc), ("@cuit", a.CuitAsoc ?? ""), ("@idFac", (object?)a.IdFacAsoc ?? DBNull.Value));
@@ -200,9 +200,9 @@ public class ComprobantesService
     {
         if (dto.Pagos.Count == 0) return new GuardarResultado { Error = "El recibo no tiene pagos." };
         var total = dto.Pagos.Sum(p => p.Monto);
-        return Grabar(8, dto.IdCliente, dto.IdVendedor, usuarioCodigo, dto.Pagos, (cn, tx, id, letra) =>
+        return Grabar(8, dto.IdCliente, dto.IdVendedor, usuarioCodigo, dto.Pagos, (cn, tx, id) =>
         {
-            Ejecutar(cn, tx, "UPDATE facturas SET total = @total, debe = 0 WHERE id = @id", ("@total", total), ("@id", id));
+            cn.Ejecutar(tx, "UPDATE facturas SET total = @total, debe = 0 WHERE id = @id", ("@total", total), ("@id", id));
             return (total, 0m);
         });
     }
@@ -211,7 +211,7 @@ public class ComprobantesService
     /// Lo común a ventas y recibos: cliente, letra, número, encabezado y pagos (con los cheques), en una transacción.
     /// </summary>
     private GuardarResultado Grabar(int nCom, string cliente, string vendedor, int usuario, List<ComprobantePagoDTO> pagos,
-                                    Func<SqlConnection, SqlTransaction, int, string, (decimal total, decimal debe)> detalle)
+                                    Func<SqlConnection, SqlTransaction, int, (decimal total, decimal debe)> detalle)
     {
         using var cn = new SqlConnection(_connectionString);
         cn.Open();
@@ -238,29 +238,22 @@ public class ComprobantesService
             cmd.Parameters.AddWithValue("@usuario", usuario);
             id = Convert.ToInt32(cmd.ExecuteScalar());
         }
-        var (total, debe) = detalle(cn, tx, id, letra);
+        var (total, debe) = detalle(cn, tx, id);
         var formateado = Formatear(_puntoVenta, numero);
         foreach (var p in pagos)
         {
-            Ejecutar(cn, tx, @"INSERT INTO facturas_pagos (factura, medio, elemento, detalle, talon, monto, fecha, monto_base, plan_id, producto)
+            cn.Ejecutar(tx, @"INSERT INTO facturas_pagos (factura, medio, elemento, detalle, talon, monto, fecha, monto_base, plan_id, producto)
                                VALUES (@id, @medio, @elemento, @detalle, @talon, @monto, @fecha, @montoBase, @plan, @producto)",
                 ("@id", id), ("@medio", p.MedioDePagoId), ("@elemento", p.Elemento), ("@detalle", p.Detalle), ("@talon", p.Talon),
                 ("@monto", p.Monto), ("@fecha", p.Fecha ?? ""), ("@montoBase", p.MontoBase), ("@plan", p.PlanId), ("@producto", p.ProductoId));
             // Un cheque: el id del banco en Elemento y su número en Talon.
             if (!string.IsNullOrWhiteSpace(p.Talon) && int.TryParse(p.Elemento, out var banco))
-                Ejecutar(cn, tx, "INSERT INTO cheques (banco, talon, caja, movimiento, detalle) VALUES (@banco, @talon, @caja, @movimiento, @detalle)",
+                cn.Ejecutar(tx, "INSERT INTO cheques (banco, talon, caja, movimiento, detalle) VALUES (@banco, @talon, @caja, @movimiento, @detalle)",
                     ("@banco", banco), ("@talon", p.Talon.Trim()), ("@caja", _caja), ("@movimiento", id),
                     ("@detalle", $"{nCom} {letra} {formateado} - {cliente}"));
         }
         tx.Commit();
         return new GuardarResultado { Ok = true, Id = id, Numero = formateado, Letra = letra, Total = total, Debe = debe };
-    }
-
-    private static void Ejecutar(SqlConnection cn, SqlTransaction tx, string sql, params (string, object)[] parametros)
-    {
-        using var cmd = new SqlCommand(sql, cn, tx);
-        foreach (var (n, v) in parametros) cmd.Parameters.AddWithValue(n, v);
-        cmd.ExecuteNonQuery();
     }
 
     /// <summary>Fiscal, no pendiente y con algún pago en un medio digital.</summary>

@@ -57,9 +57,26 @@ public class ComprobantesWebService
                         ("@id", (int)id), ("@ncom", nCom));
         if (r.Count == 0) return null;
         var f = r[0];
-        f["numero"] = (string)f["nfiscal"]! != "" ? f["nfiscal"] : ComprobantesService.Formatear(Convert.ToInt32(f["pventa"]), Convert.ToInt32(f["numero"]));
+        f["numero"] = Numero(f);
         return f;
     }
+
+    /// <summary>El número fiscal si lo tiene; si no, el interno.</summary>
+    private static string Numero(Dictionary<string, object?> f)
+        => (string)f["nfiscal"]! != "" ? (string)f["nfiscal"]! : ComprobantesService.Formatear(Convert.ToInt32(f["pventa"]), Convert.ToInt32(f["numero"]));
+
+    /// <summary>El comprobante si existe y, para un vendedor, si el cliente es suyo; si no, el error.</summary>
+    private (Dictionary<string, object?>? f, string error) ComprobanteVisible(int nCom, long id, string? vendedor)
+    {
+        var f = Comprobante(nCom, id);
+        if (f == null) return (null, "El comprobante no existe.");
+        if (vendedor != null && !VendedorPuedeVerCliente(vendedor, (string)f["cliente"]!))
+            return (null, "Este cliente no está asignado a tu usuario.");
+        return (f, "");
+    }
+
+    private static List<string> Mails(Dictionary<string, object?> f)
+        => ((string)f["email"]!).Split(';', ',').Select(m => m.Trim()).Where(m => m != "").ToList();
 
     private List<Dictionary<string, object?>> Lista(string sql, params (string, object)[] parametros)
         => Consultas.Filas(_connectionString, sql, parametros);
@@ -69,26 +86,17 @@ public class ComprobantesWebService
         var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         using var cn = new SqlConnection(_connectionString);
         cn.Open();
-        using var cmd = new SqlCommand(@"INSERT INTO pdfs_compartidos (token, pdf, quien, fecha, ncom, factura, cliente, numero)
-                                         VALUES (@token, @pdf, @quien, GETDATE(), @ncom, @factura, @cliente, @numero)", cn);
-        cmd.Parameters.AddWithValue("@token", token);
-        cmd.Parameters.AddWithValue("@pdf", pdf);
-        cmd.Parameters.AddWithValue("@quien", quien ?? "");
-        cmd.Parameters.AddWithValue("@ncom", nCom);
-        cmd.Parameters.AddWithValue("@factura", (int)id);
-        cmd.Parameters.AddWithValue("@cliente", cliente);
-        cmd.Parameters.AddWithValue("@numero", numero);
-        cmd.ExecuteNonQuery();
+        cn.Ejecutar(null, @"INSERT INTO pdfs_compartidos (token, pdf, quien, fecha, ncom, factura, cliente, numero)
+                            VALUES (@token, @pdf, @quien, GETDATE(), @ncom, @factura, @cliente, @numero)",
+            ("@token", token), ("@pdf", pdf), ("@quien", quien ?? ""), ("@ncom", nCom), ("@factura", (int)id), ("@cliente", cliente), ("@numero", numero));
         return token;
     }
 
     /// <summary>Guarda el PDF de un comprobante bajo un token nuevo; un vendedor, solo de sus clientes.</summary>
     public PdfGuardado GuardarPdf(int nCom, long id, byte[] pdf, string quien, string? vendedor)
     {
-        var f = Comprobante(nCom, id);
-        if (f == null) return new PdfGuardado { Error = "El comprobante no existe." };
-        if (vendedor != null && !VendedorPuedeVerCliente(vendedor, (string)f["cliente"]!))
-            return new PdfGuardado { Error = "Este cliente no está asignado a tu usuario." };
+        var (f, error) = ComprobanteVisible(nCom, id, vendedor);
+        if (f == null) return new PdfGuardado { Error = error };
         return new PdfGuardado
         {
             Ok = true, Token = Guardar(pdf, quien, nCom, id, (string)f["cliente"]!, (string)f["numero"]!),
@@ -118,21 +126,18 @@ public class ComprobantesWebService
     /// <summary>Los mails del cliente del comprobante.</summary>
     public (bool ok, string error, List<string> mails) MailsDelComprobante(int nCom, long id, string? vendedor)
     {
-        var f = Comprobante(nCom, id);
-        if (f == null) return (false, "El comprobante no existe.", new());
-        if (vendedor != null && !VendedorPuedeVerCliente(vendedor, (string)f["cliente"]!))
-            return (false, "Este cliente no está asignado a tu usuario.", new());
-        return (true, "", ((string)f["email"]!).Split(';', ',').Select(m => m.Trim()).Where(m => m != "").ToList());
+        var (f, error) = ComprobanteVisible(nCom, id, vendedor);
+        return f == null ? (false, error, new()) : (true, "", Mails(f));
     }
 
     /// <summary>El PDF adjunto, a la dirección dada o a las del cliente, con la cuenta de correo de la empresa.</summary>
     public (bool ok, string error) EnviarPorMail(int nCom, long id, byte[] pdf, string email, string? vendedor)
     {
-        var (ok, error, mails) = MailsDelComprobante(nCom, id, vendedor);
-        if (!ok) return (false, error);
-        var destinos = string.IsNullOrWhiteSpace(email) ? mails : new List<string> { email.Trim() };
+        var (f, error) = ComprobanteVisible(nCom, id, vendedor);
+        if (f == null) return (false, error);
+        var destinos = string.IsNullOrWhiteSpace(email) ? Mails(f) : new List<string> { email.Trim() };
         if (destinos.Count == 0) return (false, "El cliente no tiene mail.");
-        var numero = (string)Comprobante(nCom, id)!["numero"]!;
+        var numero = (string)f["numero"]!;
         var empresa = Lista("SELECT TOP 1 RTRIM(ISNULL(empresa, '')) AS empresa FROM config").FirstOrDefault()?["empresa"]?.ToString() ?? "";
         try
         {
@@ -206,7 +211,7 @@ public class ComprobantesWebService
             var m = new Movimiento
             {
                 Fecha = (DateTime?)f["fecha"], NCom = Convert.ToInt32(f["ncom"]), Id = Convert.ToInt32(f["id"]), Letra = (string)f["letra"]!,
-                Numero = (string)f["nfiscal"]! != "" ? (string)f["nfiscal"]! : ComprobantesService.Formatear(Convert.ToInt32(f["pventa"]), Convert.ToInt32(f["numero"])),
+                Numero = Numero(f),
                 Detalle = Convert.ToInt32(f["pago"]) == 1 ? "Pago con el comprobante" : "",
                 Debe = Convert.ToDecimal(f["debe"]), Haber = Convert.ToDecimal(f["haber"])
             };

@@ -68,16 +68,13 @@ public class DatabaseService
             {
                 if (r["password_web"]?.ToString() != password) return null;
                 var codigo = Convert.ToInt32(r["codigo"]);
-                return new LoginResultado
+                return ConOpciones(new LoginResultado
                 {
                     Tipo = "usuario", Empresa = empresa,
                     SinPermisoWeb = !Convert.ToBoolean(r["permiso_web"]),
                     VendedorCodigo = codigo.ToString(), VendedorNombre = r["nombre"].ToString()!.Trim(),
-                    UsuarioCodigo = codigo, PuedeConfigWeb = Convert.ToBoolean(r["opcion22"]),
-                    PuedeEditarPrecio = Convert.ToBoolean(r["edita_precio"]), PuedeLineaManual = Convert.ToBoolean(r["linea_manual"]),
-                    PuedeEmitir = Convert.ToBoolean(r["emite"]), PuedeServicioTecnico = Convert.ToBoolean(r["servicio_tecnico"]),
-                    PuedeLogistica = Convert.ToBoolean(r["logistica"])
-                };
+                    UsuarioCodigo = codigo, PuedeConfigWeb = Convert.ToBoolean(r["opcion22"])
+                }, r);
             }
         }
 
@@ -92,14 +89,11 @@ public class DatabaseService
             if (r.Read())
             {
                 if (r["password_web"]?.ToString() != password) return null;
-                vendedor = new LoginResultado
+                vendedor = ConOpciones(new LoginResultado
                 {
                     Tipo = "vendedor", Empresa = empresa,
-                    VendedorCodigo = r["codigo"].ToString()!.Trim(), VendedorNombre = r["descrip"]?.ToString()?.Trim() ?? "",
-                    PuedeEditarPrecio = Convert.ToBoolean(r["edita_precio"]), PuedeLineaManual = Convert.ToBoolean(r["linea_manual"]),
-                    PuedeEmitir = Convert.ToBoolean(r["emite"]), PuedeServicioTecnico = Convert.ToBoolean(r["servicio_tecnico"]),
-                    PuedeLogistica = Convert.ToBoolean(r["logistica"])
-                };
+                    VendedorCodigo = r["codigo"].ToString()!.Trim(), VendedorNombre = r["descrip"]?.ToString()?.Trim() ?? ""
+                }, r);
             }
         }
         if (vendedor != null)
@@ -135,6 +129,17 @@ public class DatabaseService
                 NubeNivel = Convert.ToInt32(r["nivel"])
             };
         }
+    }
+
+    /// <summary>Las opciones que usuarios y vendedores tienen por igual.</summary>
+    private static LoginResultado ConOpciones(LoginResultado l, SqlDataReader r)
+    {
+        l.PuedeEditarPrecio = Convert.ToBoolean(r["edita_precio"]);
+        l.PuedeLineaManual = Convert.ToBoolean(r["linea_manual"]);
+        l.PuedeEmitir = Convert.ToBoolean(r["emite"]);
+        l.PuedeServicioTecnico = Convert.ToBoolean(r["servicio_tecnico"]);
+        l.PuedeLogistica = Convert.ToBoolean(r["logistica"]);
+        return l;
     }
 
     /// <summary>
