@@ -21,21 +21,22 @@ public class CuentasTests
         _api = api;
         Sembrar(api);
         api.Sql("""
-            DELETE FROM clientes WHERE codigo = 'C97';
-            DELETE FROM facturas WHERE cliente = 'C97';
+            DELETE FROM clientes WHERE codigo IN ('C97', 'C98');
+            DELETE FROM facturas WHERE cliente IN ('C97', 'C98');
             DELETE FROM proveedores WHERE codigo = 97;
             DELETE FROM compras WHERE proveedor = 97;
             INSERT INTO clientes (codigo, descrip, iva_condicion, vendedor, email, precelular, celular, activado) VALUES
-                ('C97', 'Cuenta Corriente', 'CF', 'V95', 'cc@cliente.example; otro@cliente.example', '11', '5555', 1);
+                ('C97', 'Cuenta Corriente', 'CF', 'V95', 'cc@cliente.example; otro@cliente.example', '11', '5555', 1),
+                ('C98', 'Pago de más', 'CF', 'V95', '', '', '', 1);
             INSERT INTO proveedores (codigo, descrip, activado) VALUES (97, 'Proveedor 97', 1);
-            INSERT INTO compras (proveedor, fecha, ncom, total) VALUES (97, GETDATE(), 1, 500), (97, GETDATE(), 8, 120);
+            INSERT INTO compras (proveedor, fecha, ncom, total) VALUES (97, GETDATE(), 1, 500), (97, GETDATE(), 8, 120), (97, GETDATE(), 4, 999);
             """);
         _usuario = api.Cliente(api.Sesion("usuario", "911"));
         _vendedor = api.Cliente(api.Sesion("vendedor", "V95"));
     }
 
-    async Task<int> Vender(string cliente)
-        => (await Json(await _usuario.PostAsJsonAsync("/api/ventas/comprobante", Venta(cliente)))).GetProperty("id").GetInt32();
+    async Task<int> Vender(string cliente, decimal pago = 100)
+        => (await Json(await _usuario.PostAsJsonAsync("/api/ventas/comprobante", Venta(cliente, pago: pago)))).GetProperty("id").GetInt32();
 
     [Fact]
     public async Task Compartir_y_abrir_el_pdf_sin_sesion()
@@ -106,14 +107,19 @@ public class CuentasTests
         Assert.Equal(52.5m, inicial.GetProperty("saldo").GetDecimal());
         Assert.Equal(-50m, (await Json(await _vendedor.GetAsync("/api/ventas/ctacte?cliente=C97&comps=8"))).GetProperty("saldo").GetDecimal());
         Assert.Equal(HttpStatusCode.BadRequest, (await _vendedor.GetAsync("/api/ventas/ctacte?cliente=C96")).StatusCode);
+        // Pagado de más: el vuelto no cuenta, lo pagado con la factura llega a su total.
+        await Vender("C98", 300);
+        Assert.Equal(0m, (await Json(await _vendedor.GetAsync("/api/ventas/ctacte?cliente=C98"))).GetProperty("saldo").GetDecimal());
 
-        _api.Sql("DELETE FROM cliensaldos WHERE codigo = 'C96'; INSERT INTO cliensaldos (codigo, facturado, saldo) VALUES ('C96', 0, 10)");
+        _api.Sql("DELETE FROM cliensaldos WHERE codigo IN ('C96', 'C98'); INSERT INTO cliensaldos (codigo, facturado, saldo) VALUES ('C96', 0, 10), ('C98', 0, -97.5)");
         var saldos = _api.Servicio<SaldosService>();
-        Assert.Equal(2, saldos.Reactualizar("clientes", ["C97", "C97", "NADIE"], null).ok + saldos.Reactualizar("proveedores", ["97"], null).ok);
+        Assert.Equal(3, saldos.Reactualizar("clientes", ["C97", "C97", "C98", "NADIE"], null).ok + saldos.Reactualizar("proveedores", ["97"], null).ok);
+        Assert.Equal(0m, Convert.ToDecimal(_api.Sql("SELECT saldo FROM cliensaldos WHERE codigo = 'C98'")));
         Assert.Equal(52.5m, saldos.Listar("clientes", "V95").Single(f => f.Codigo == "C97").Saldo);
         Assert.DoesNotContain(saldos.Listar("clientes", "V95"), f => f.Codigo == "C96");
         _api.Sql("UPDATE vendedores SET cobra_todos = 1 WHERE codigo = 'V95'");
         Assert.Contains(saldos.Listar("clientes", "V95"), f => f.Codigo == "C96");
+        // El presupuesto (nCom 4) no cuenta.
         Assert.Equal(380m, saldos.Listar("proveedores", null).Single(f => f.Codigo == "97").Saldo);
         Assert.Contains("C97", saldos.Codigos("clientes"));
         Assert.Contains("97", saldos.Codigos("proveedores"));

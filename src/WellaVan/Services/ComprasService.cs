@@ -22,7 +22,7 @@ public class ComprasService
 
     /// <summary>
     /// Saldo del proveedor según las compras que graba el programa de escritorio: facturas y notas de débito suman,
-    /// notas de crédito y pagos (nCom 3 y 8) restan; con desde, solo lo posterior.
+    /// notas de crédito y pagos (nCom 3 y 8) restan, lo demás no cuenta; con desde, solo lo posterior.
     /// </summary>
     public CuentaProveedor CuentaCorriente(int proveedor, DateTime? desde, bool detalle)
     {
@@ -30,7 +30,7 @@ public class ComprasService
         cn.Open();
         using var cmd = new SqlCommand(@"
             SELECT (SELECT COUNT(*) FROM proveedores WHERE codigo = @proveedor),
-                   (SELECT ISNULL(SUM(CASE WHEN ncom IN (3, 8) THEN -total ELSE total END), 0) FROM compras
+                   (SELECT ISNULL(SUM(CASE WHEN ncom IN (1, 2) THEN total WHEN ncom IN (3, 8) THEN -total ELSE 0 END), 0) FROM compras
                     WHERE proveedor = @proveedor AND (@desde IS NULL OR fecha >= @desde))", cn);
         cmd.Parameters.AddWithValue("@proveedor", proveedor);
         cmd.Parameters.AddWithValue("@desde", (object?)desde ?? DBNull.Value);

@@ -185,7 +185,7 @@ public class ComprobantesWebService
 
     /// <summary>
     /// La cuenta del cliente en orden de fecha con el saldo corrido: facturas y notas de débito deben; notas de
-    /// crédito, recibos y lo pagado con un comprobante haben. Lo anterior a desde va como un saldo inicial; con
+    /// crédito, recibos y lo pagado con un comprobante, hasta su total, haben. Lo anterior a desde va como un saldo inicial; con
     /// comps, solo esos nCom.
     /// </summary>
     public CuentaResultado Cuenta(string cliente, DateTime desde, IEnumerable<int> comps)
@@ -199,10 +199,11 @@ public class ComprobantesWebService
                    CASE WHEN f.ncom IN (3, 8) THEN f.total ELSE 0 END AS haber, 0 AS pago
             FROM facturas f WHERE f.cliente = @c AND f.ncom IN (1, 2, 3, 8)
             UNION ALL
-            SELECT f.fecha, f.ncom, f.id, f.letra, f.pventa, f.numero, ISNULL(f.nfiscal, '') AS nfiscal, 0, SUM(p.monto), 1
+            SELECT f.fecha, f.ncom, f.id, f.letra, f.pventa, f.numero, ISNULL(f.nfiscal, '') AS nfiscal, 0,
+                   CASE WHEN SUM(p.monto) > f.total THEN f.total ELSE SUM(p.monto) END, 1
             FROM facturas f INNER JOIN facturas_pagos p ON p.factura = f.id
             WHERE f.cliente = @c AND f.ncom IN (1, 2)
-            GROUP BY f.fecha, f.ncom, f.id, f.letra, f.pventa, f.numero, f.nfiscal
+            GROUP BY f.fecha, f.ncom, f.id, f.letra, f.pventa, f.numero, f.nfiscal, f.total
             ORDER BY 1, 3, 10", ("@c", cliente));
         var r = new CuentaResultado { Ok = true };
         decimal? anterior = null;
