@@ -9,16 +9,17 @@ namespace ObvoDex.Tests;
 [Collection("api")]
 public class ImpresionTests
 {
-    readonly HttpClient _usuario;
+    readonly HttpClient _usuario, _vendedor;
 
     public ImpresionTests(Api api)
     {
         Sembrar(api);
         _usuario = api.Cliente(api.Sesion("usuario", "911"));
+        _vendedor = api.Cliente(api.Sesion("vendedor", "V95"));
     }
 
-    async Task<int> Vender()
-        => (await Json(await _usuario.PostAsJsonAsync("/api/ventas/comprobante", Venta("C95")))).GetProperty("id").GetInt32();
+    async Task<int> Vender(string cliente = "C95")
+        => (await Json(await _usuario.PostAsJsonAsync("/api/ventas/comprobante", Venta(cliente)))).GetProperty("id").GetInt32();
 
     static decimal[] Decimales(JsonElement lista, string campo) => lista.EnumerateArray().Select(x => x.GetProperty(campo).GetDecimal()).ToArray();
 
@@ -43,6 +44,11 @@ public class ImpresionTests
         var nada = await _usuario.GetAsync("/api/ventas/impresion?nCom=1&id=999999");
         Assert.Equal(HttpStatusCode.BadRequest, nada.StatusCode);
         Assert.Equal("El comprobante no existe.", (await Json(nada)).GetProperty("error").GetString());
+
+        // Un vendedor imprime los de sus clientes, no los de otro (C96).
+        Assert.Equal(HttpStatusCode.OK, (await _vendedor.GetAsync($"/api/ventas/impresion?nCom=1&id={id}")).StatusCode);
+        var ajeno = await _vendedor.GetAsync($"/api/ventas/impresion?nCom=1&id={await Vender("C96")}");
+        Assert.Equal("Este cliente no está asignado a tu usuario.", (await Json(ajeno)).GetProperty("error").GetString());
     }
 
     [Fact]
@@ -53,5 +59,9 @@ public class ImpresionTests
             new { Comprobantes = new[] { new { NCom = 1, Id = a }, new { NCom = 1, Id = b }, new { NCom = 3, Id = a } } }));
         Assert.Equal([a, a, b, b], r.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetInt32()));
         Assert.Equal(0, (await Json(await _usuario.PostAsJsonAsync("/api/ventas/items-varios", new { Comprobantes = Array.Empty<object>() }))).GetProperty("items").GetArrayLength());
+        var c = await Vender("C96");
+        var delVendedor = await Json(await _vendedor.PostAsJsonAsync("/api/ventas/items-varios",
+            new { Comprobantes = new[] { new { NCom = 1, Id = a }, new { NCom = 1, Id = c } } }));
+        Assert.Equal([a, a], delVendedor.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetInt32()));
     }
 }

@@ -44,7 +44,7 @@ namespace ObvoDex.Controllers
                 NCom = nCom, Id = id,
                 Cuenta = Math.Clamp(cuenta, 0, 60),
                 CuentaSerie = cuentaSerie, Listas = listas,
-                Sucursal = sucursal
+                Sucursal = sucursal, Vendedor = VendedorDeLaSesion()
             }, out var err);
             return r == null ? BadRequest(new { ok = false, error = err }) : Ok(r);
         }
@@ -60,7 +60,7 @@ namespace ObvoDex.Controllers
             {
                 var comprobantes = (pedido?.Comprobantes ?? new List<ComprobanteRef>())
                     .Take(5000).Select(c => (c.NCom, c.Id));
-                return Ok(new { ok = true, items = _impresion.ItemsVarios(comprobantes) });
+                return Ok(new { ok = true, items = _impresion.ItemsVarios(comprobantes, VendedorDeLaSesion()) });
             }
             catch (Exception ex) { return StatusCode(500, new { ok = false, error = ex.Message }); }
         }

@@ -23,11 +23,13 @@ public class ImpresionService
         public int CuentaSerie { get; set; }
         public bool Listas { get; set; }
         public int Sucursal { get; set; }
+        public string? Vendedor { get; set; }
     }
 
     /// <summary>
     /// Todo para imprimir un comprobante: empresa o sucursal, encabezado, ítems, pagos, totales con neto e IVA por
     /// tasa y, si se piden, los últimos movimientos de la cuenta del cliente y el precio de lista de cada ítem.
+    /// Un vendedor, solo de sus clientes.
     /// </summary>
     public object? Obtener(Parametros p, out string error)
     {
@@ -46,6 +48,7 @@ public class ImpresionService
             WHERE f.id = @id AND f.ncom = @ncom", ("@id", (int)p.Id), ("@ncom", p.NCom));
         if (enc.Count == 0) { error = "El comprobante no existe."; return null; }
         var f = enc[0];
+        if (p.Vendedor != null && !_web.VendedorPuedeVerCliente(p.Vendedor, (string)f["cliente"]!)) { error = "Este cliente no está asignado a tu usuario."; return null; }
         f["numero"] = ComprobantesService.Formatear(Convert.ToInt32(f["pventa"]), Convert.ToInt32(f["numero"]));
 
         var empresa = p.Sucursal > 0
@@ -75,8 +78,8 @@ public class ImpresionService
         };
     }
 
-    /// <summary>Los ítems de todos los comprobantes pedidos, en renglones cortos y en una sola consulta.</summary>
-    public List<Dictionary<string, object?>> ItemsVarios(IEnumerable<(int NCom, long Id)> comprobantes)
+    /// <summary>Los ítems de todos los comprobantes pedidos, en renglones cortos y en una sola consulta; un vendedor, solo de sus clientes.</summary>
+    public List<Dictionary<string, object?>> ItemsVarios(IEnumerable<(int NCom, long Id)> comprobantes, string? vendedor)
     {
         var claves = string.Join(",", comprobantes.Select(c => c.NCom + ":" + c.Id));
         if (claves == "") return new();
@@ -86,6 +89,8 @@ public class ImpresionService
             SELECT f.ncom, f.id, i.producto, i.descrip, i.cantidad, i.precio, i.importe
             FROM facturas f INNER JOIN facturas_items i ON i.factura = f.id
             WHERE CONCAT(f.ncom, ':', f.id) IN (SELECT value FROM STRING_SPLIT(@claves, ','))
-            ORDER BY f.id, i.id", ("@claves", claves));
+              AND (@vendedor = '' OR f.cliente IN (SELECT codigo FROM clientes WHERE vendedor = @vendedor)
+                   OR EXISTS (SELECT 1 FROM vendedores v WHERE v.codigo = @vendedor AND ISNULL(v.cobra_todos, 0) = 1))
+            ORDER BY f.id, i.id", ("@claves", claves), ("@vendedor", vendedor ?? ""));
     }
 }
