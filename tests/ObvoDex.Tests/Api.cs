@@ -23,7 +23,8 @@ public sealed class Api : IDisposable
     class Fabrica(string imagenes) : WebApplicationFactory<Program>
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder)
-            => builder.UseSetting("Imagenes:Ruta", imagenes).UseSetting("Afip:Certificado", Path.Combine(Raiz(), "stubs", ".bin", "afip.p12"));
+            => builder.UseSetting("Imagenes:Ruta", imagenes).UseSetting("Afip:Certificado", Path.Combine(Raiz(), "stubs", ".bin", "afip.p12"))
+                      .UseSetting("Web:FrontendUrl", "https://tienda.example/");
     }
 
     public IServiceProvider Services => _fabrica.Services;

@@ -127,7 +127,7 @@ public class AuthTests
     {
         var antes = Api.Correos().Count;
         var r = await _api.Cliente().PostAsJsonAsync("/api/auth/solicitar-reset",
-            new { email = "uno@cliente.example", empresa = "Tienda", frontendUrl = "https://tienda.example/" });
+            new { email = "uno@cliente.example", empresa = "Tienda" });
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         await _api.Cliente().PostAsJsonAsync("/api/auth/solicitar-reset", new { email = "nadie@cliente.example" });
         var nuevos = Api.Correos().Skip(antes).ToList();

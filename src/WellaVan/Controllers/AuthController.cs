@@ -105,7 +105,8 @@ namespace WellaVan.Controllers
                 _db.GuardarTokenReset(req.email, token, vence);
 
                 var empresa = string.IsNullOrWhiteSpace(req.empresa) ? "Telsalix" : req.empresa;
-                var frontendUrlBase = string.IsNullOrWhiteSpace(req.frontendUrl) ? "" : req.frontendUrl.TrimEnd('/');
+                // El link va a la tienda de la configuración (Web:FrontendUrl), no a la dirección que llega en el pedido.
+                var frontendUrlBase = (_config["Web:FrontendUrl"] ?? "").TrimEnd('/');
                 var link = frontendUrlBase + "/?token=" + token;
                 try { EnviarMailReset(req.email, empresa, link); } catch { }
             }

@@ -10,7 +10,7 @@ namespace WellaVan.Services;
 /// </summary>
 public static class ServiciosLogin
 {
-    private const string ConexionServicios = "Server=servicios.example,1433;Database=smservicios;User ID=<usuario>;Password=<clave>;Encrypt=True;TrustServerCertificate=True;Connect Timeout=8";
+    private const string ConexionServicios = "Server=servicios.example,1433;Database=smservicios;User ID=<usuario>;Password=<clave>;Encrypt=True;TrustServerCertificate=False;Connect Timeout=8";
 
     public static void Registrar(HttpContext ctx, string connectionStringCliente, string nombreUsuario)
     {
