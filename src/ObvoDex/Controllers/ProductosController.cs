@@ -41,10 +41,10 @@ public class ProductosController : ControllerBase
         // Catalogo cerrado: solo entra quien tiene sesion web.
         if (!await CatalogoPublicoAsync())
         {
-            var id = false;
-            try { id = _sesiones.Validar(SesionesService.TokenDelPedido(Request)) != null; }
-            catch { id = false; }
-            if (!id)
+            var conSesion = false;
+            try { conSesion = _sesiones.Validar(SesionesService.TokenDelPedido(Request)) != null; }
+            catch { conSesion = false; }
+            if (!conSesion)
                 return StatusCode(403, new { ok = false, error = "El catálogo no es público. Ingresá con tu usuario." });
         }
 
@@ -83,7 +83,7 @@ public class ProductosController : ControllerBase
     {
         // Si se pide el catalogo completo, solo una sesion de usuario o de
         // vendedor ve tambien los productos marcados como no web. El token
-        // llega por WebSesionToken (ver SesionesService.TokenDelPedido).
+        // llega en "Authorization: Bearer" (ver SesionesService.TokenDelPedido).
         var miraTodo = false;
         if (todos)
         {
@@ -124,10 +124,10 @@ public class ProductosController : ControllerBase
         //
         // Si da cero o NEGATIVO, el tramo no se manda: la lista de precios quedo
         // por debajo del precio fijo y ahi es ella la que trae el precio bueno.
-        string etiq = tieneFinal
+        string pctEscala = tieneFinal
             ? "CASE WHEN ISNULL(e.precio_final, 0) > 0\n                      THEN (1 - CAST(e.precio_final AS float) / NULLIF(CAST(\n                             ( ( ISNULL(pp." + lista_precio + ", 0) * (1 + pp.iva / 100.0) )\n                               + ISNULL(pp.impuestosmonto, 0) ) * pp.cambio\n                           AS float), 0)) * 100\n                      ELSE CAST(e.descuento AS float) END"
             : "CAST(e.descuento AS float)";
-        string etiqSufijo = tieneFinal
+        string sufijoEscala = tieneFinal
             ? "CASE WHEN ISNULL(e.precio_final, 0) > 0 THEN CONCAT(':', CONVERT(varchar(20), CAST(e.precio_final AS decimal(15,2)))) ELSE '' END"
             : "''";
 
@@ -217,13 +217,13 @@ public class ProductosController : ControllerBase
                                    CONVERT(varchar(20), CAST(
                                      CASE WHEN x.pct > 0 AND x.pct < 100 THEN x.pct ELSE 0 END
                                      AS decimal(12,6))),
-                                   {etiqSufijo}
+                                   {sufijoEscala}
                                  )
                        END, '||')
                      WITHIN GROUP (ORDER BY e.cantidad) AS escalas
             FROM producto_escalas e
             LEFT JOIN partidas pp ON pp.producto = e.producto
-            CROSS APPLY (SELECT {etiq} AS pct) x
+            CROSS APPLY (SELECT {pctEscala} AS pct) x
             WHERE e.lista = @listaEscalas
             GROUP BY e.producto
         ) es ON es.producto = p.codigo
@@ -320,8 +320,8 @@ public class ProductosController : ControllerBase
                 while (await vrd.ReadAsync())
                 {
                     int codigo = vrd.GetInt32(0);
-                    if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
-                    foreach (var p in lista1) p.destacado = true;
+                    if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
+                    foreach (var p in delCodigo) p.destacado = true;
                 }
             }
 
@@ -345,9 +345,9 @@ public class ProductosController : ControllerBase
                 while (await vrd.ReadAsync())
                 {
                     int codigo = vrd.GetInt32(0);
-                    if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                    if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
                     var receta = vrd.IsDBNull(1) ? "" : vrd.GetString(1);
-                    foreach (var p in lista1) p.combo = receta;
+                    foreach (var p in delCodigo) p.combo = receta;
                 }
             }
 
@@ -431,7 +431,7 @@ public class ProductosController : ControllerBase
                 while (await rd.ReadAsync())
                 {
                     int codigo = rd.GetInt32(0);
-                    if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                    if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
 
                     var tipo = (rd.IsDBNull(1) ? "" : rd.GetString(1)).Trim().ToUpperInvariant();
                     decimal porcentaje = rd.GetDecimal(2), lleva = rd.GetDecimal(3), paga = rd.GetDecimal(4);
@@ -439,7 +439,7 @@ public class ProductosController : ControllerBase
                     var texto = (rd.IsDBNull(7) ? "" : rd.GetString(7)).Trim();
                     var color = (rd.IsDBNull(8) ? "" : rd.GetString(8)).Trim();
 
-                    foreach (var p in lista1)
+                    foreach (var p in delCodigo)
                     {
                         if (tipo == "O")
                         {
@@ -484,13 +484,13 @@ public class ProductosController : ControllerBase
                 while (await vrd.ReadAsync())
                 {
                     var codigo = vrd.GetInt32(0);
-                    if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                    if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
                     var videos = (vrd.IsDBNull(1) ? "" : vrd.GetString(1))
                         .Split("||", StringSplitOptions.RemoveEmptyEntries)
                         .Select(s => s.Trim())
                         .Where(s => s.Length > 0)
                         .ToList();
-                    foreach (var p in lista1) p.videos = videos;
+                    foreach (var p in delCodigo) p.videos = videos;
                 }
             }
         }
@@ -545,9 +545,9 @@ public class ProductosController : ControllerBase
                 {
                     int grupo = vrd.GetInt32(0), codigo = vrd.GetInt32(1);
                     if (!grupos.TryGetValue(grupo, out var g)) continue;
-                    if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                    if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
                     var valores = vrd.IsDBNull(2) ? "" : vrd.GetString(2);
-                    foreach (var p in lista1)
+                    foreach (var p in delCodigo)
                     {
                         p.variante_grupo     = grupo;
                         p.variante_nombre    = g.nombre;
@@ -576,8 +576,8 @@ public class ProductosController : ControllerBase
             while (await vrd.ReadAsync())
             {
                 int codigo = vrd.GetInt32(0), grupo = vrd.GetInt32(1);
-                if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
-                foreach (var p in lista1) p.escala_grupo = grupo;
+                if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
+                foreach (var p in delCodigo) p.escala_grupo = grupo;
             }
         }
         catch (SqlException) { /* campo escala_grupo todavia no llego al cliente */ }
@@ -596,9 +596,9 @@ public class ProductosController : ControllerBase
             while (await vrd.ReadAsync())
             {
                 int codigo = vrd.GetInt32(0);
-                if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
                 var dweb = vrd.IsDBNull(1) ? "" : vrd.GetString(1).Trim();
-                foreach (var p in lista1) p.descrip_web = dweb;
+                foreach (var p in delCodigo) p.descrip_web = dweb;
             }
         }
         catch (SqlException) { /* campo nuevo todavia no llego: la descripcion de siempre */ }
@@ -619,9 +619,9 @@ public class ProductosController : ControllerBase
             while (await vrd.ReadAsync())
             {
                 int codigo = vrd.GetInt32(0);
-                if (!porCodigo.TryGetValue(codigo, out var lista1)) continue;
+                if (!porCodigo.TryGetValue(codigo, out var delCodigo)) continue;
                 var entregas = vrd.IsDBNull(1) ? "" : vrd.GetString(1);
-                foreach (var p in lista1) p.entregas = entregas;
+                foreach (var p in delCodigo) p.entregas = entregas;
             }
         }
         catch (SqlException) { /* tabla recien creada: sigue en todos los canales */ }

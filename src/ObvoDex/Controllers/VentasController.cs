@@ -324,8 +324,8 @@ namespace ObvoDex.Controllers
         {
             if (req == null || string.IsNullOrWhiteSpace(req.Cliente) || string.IsNullOrWhiteSpace(req.Pdf))
                 return BadRequest(new { ok = false, error = "Faltan datos." });
-            var vededorSesion = VendedorDeLaSesion();
-            if (vededorSesion != null && !_web.VendedorPuedeVerCliente(vededorSesion, req.Cliente))
+            var vendedorSesion = VendedorDeLaSesion();
+            if (vendedorSesion != null && !_web.VendedorPuedeVerCliente(vendedorSesion, req.Cliente))
                 return BadRequest(new { ok = false, error = "Este cliente no está asignado a tu usuario." });
             byte[] pdf;
             try

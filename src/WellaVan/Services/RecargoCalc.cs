@@ -39,18 +39,18 @@ public static class RecargoCalc
         if (tasa <= 0) return 0m;
 
         var venc = vencimiento.Date;
-        var ref_ = fecha.Date;
-        if (venc >= ref_) return 0m;
+        var referencia = fecha.Date;
+        if (venc >= referencia) return 0m;
 
         var pendiente = monto - pagado;
         if (pendiente <= 0) return 0m;
 
-        var dias = (int)(ref_ - venc).TotalDays;
+        var dias = (int)(referencia - venc).TotalDays;
 
         // Promesa de pago: si el vencimiento cae dentro de la promesa no cobra,
         // o recarga desde la fecha en que se creó la promesa.
         if (promesaFecha is not null && venc <= promesaFecha.Value.Date
-            && ref_ <= promesaFecha.Value.Date)
+            && referencia <= promesaFecha.Value.Date)
         {
             // The promise only applies while the reference date is still on or before the promised
             // date. Once that date passes, the full delay counts again.

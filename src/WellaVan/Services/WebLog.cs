@@ -61,7 +61,7 @@ namespace WellaVan.Services
             return ip;
         }
 
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTime hasta, IPAddress[] ips)> _dns = new();
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTime resuelto, IPAddress[] ips)> _dns = new();
 
         /// <summary>
         /// "Local" = la red interna: LAN, VPN, loopback o cualquier IP de este mismo servidor. El resto es
@@ -92,7 +92,7 @@ namespace WellaVan.Services
         private static IPAddress[] IpsDelServidor(string host)
         {
             if (string.IsNullOrWhiteSpace(host) || host == "localhost" || IPAddress.TryParse(host, out _)) return Array.Empty<IPAddress>();
-            if (_dns.TryGetValue(host, out var cache) && cache.hasta > DateTime.Now.AddMinutes(-10)) return cache.ips;
+            if (_dns.TryGetValue(host, out var cache) && cache.resuelto > DateTime.Now.AddMinutes(-10)) return cache.ips;
             IPAddress[] ips;
             try { ips = Dns.GetHostAddresses(host); } catch { ips = Array.Empty<IPAddress>(); }
             _dns[host] = (DateTime.Now, ips);
