@@ -222,7 +222,7 @@ namespace ObvoDex.Controllers
                 {
                     var r = _afipWsfe.SolicitarCae(dto.NCom, res.Id);
                     cae = r.Ok
-                        ? (object)new { ok = true, error = (string)null, cae = r.Cae,
+                        ? new { ok = true, error = (string)null, cae = r.Cae,
                               caeVencimiento = r.CaeVencimiento, numeroAsignado = r.NumeroAsignado,
                               avisosAfip = r.AvisosAfip }
                         : new { ok = false, error = r.Error, cae = (string)null,

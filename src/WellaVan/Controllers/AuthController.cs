@@ -57,7 +57,7 @@ namespace WellaVan.Controllers
             }
 
             if (tipoSesion == "usuario")
-                ServiciosLogin.Registrar(HttpContext, Microsoft.Extensions.Configuration.ConfigurationExtensions.GetConnectionString(_config, "TelsalixDb") ?? "", result.VendedorNombre ?? "");
+                ServiciosLogin.Registrar(HttpContext, _config.GetConnectionString("TelsalixDb") ?? "", result.VendedorNombre ?? "");
 
             return Ok(new {
                 ok = true,

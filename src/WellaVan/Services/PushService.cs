@@ -32,8 +32,7 @@ public class PushService
     /// <summary>Clave pública VAPID (base64url) para el navegador; null si la tabla no existe.</summary>
     public string? ClavePublica()
     {
-        var c = Claves();
-        return c?.Publica;
+        return Claves()?.Publica;
     }
 
     /// <summary>
