@@ -12,7 +12,7 @@ namespace WellaVan.Services
     public class SinCuentaCorreoException : Exception
     {
         public SinCuentaCorreoException()
-            : base("Esta empresa no tiene una cuenta de correo propia para mandar mails desde la web. Para configurarla: en Telsalix, Configuración, solapa Generales, recuadro \"Cuenta de Correo para enviar PDF's\", elegí el tipo de cuenta, cargá el mail y la contraseña (si es Gmail, una contraseña de aplicación) y tocá OK. Después, en el servidor, tocá Generar en la configuración de Telsalix Web.") { }
+            : base(CorreoSmtp.AyudaSinCuenta) { }
     }
     public static class CorreoSmtp
     {
