@@ -107,7 +107,7 @@ var app = builder.Build();
 // Middlewares base
 app.UseCors("WebPolicy");
 
-// Imágenes (99-RUTAIMG)
+// Imágenes
 var rutaImg = builder.Configuration["Imagenes:Ruta"];
 // Image serving is skipped without error when the setting is missing or the folder does not exist
 // at startup.
